@@ -1,12 +1,16 @@
 /* Stand-in per Windows sotto Mono: NON è Windows. Fa sul display X le chiamate di
  * user32.dll, dwmapi.dll e kernel32.dll che GalreRio usa e che Mono non ha:
- * scorciatoie globali, stato dei tasti, finestra attiva e suo rettangolo.
+ * scorciatoie globali, stato dei tasti, finestra attiva e suo rettangolo, gancio del
+ * mouse (rotellina e tasti laterali), input finto con XTest, finestra sotto un punto.
+ * GetModuleHandle (kernel32) si trova solo caricando la libreria con LD_PRELOAD.
  * Si compila in libuser32.so (Makefile accanto); libdwmapi.so è un collegamento allo
  * stesso file. Un messaggio arriva a una finestra di Mono come ClientMessage
  * _SWF_PostMessageAtom mandato con XSendEvent alla sua Handle. */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
+#include <X11/extensions/XTest.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <poll.h>
 #include <stdint.h>
@@ -190,8 +194,11 @@ BOOL UnregisterHotKey(Window w, int id)
     return ok;
 }
 
+static void Mouse(XEvent *ev);
+
 static void Gestisci(XEvent *ev)
 {
+    if (ev->type == ButtonPress || ev->type == ButtonRelease) { Mouse(ev); return; }
     if (ev->type != KeyPress) return;
     unsigned stato = ev->xkey.state & MASCHERA;
     for (int i = 0; i < quanti; i++)
@@ -282,4 +289,171 @@ int DwmGetWindowAttribute(Window w, int attr, RECT *r, int dim)
 {
     (void)w; (void)attr; (void)r; (void)dim;
     return (int)0x80263001;
+}
+
+/* ---- Il gancio del mouse (WH_MOUSE_LL): rotellina e tasti laterali (X 8 e 9) ---- */
+typedef intptr_t (*Procedura)(int codice, intptr_t w, void *l);
+typedef struct { int32_t x, y; uint32_t dati, flag, ora; uintptr_t extra; } MSLLHOOKSTRUCT;
+static Procedura gancio;
+static const unsigned TastiGancio[3] = { 2, 8, 9 };
+
+struct Chiamata { Procedura p; intptr_t msg; MSLLHOOKSTRUCT *s; intptr_t tieni; };
+static void *Chiama(void *x)
+{
+    struct Chiamata *c = x;
+    c->tieni = c->p(0, c->msg, c->s);
+    return NULL;
+}
+
+/* Con la presa sincrona il puntatore e la tastiera restano fermi finché la procedura non
+ * risponde (così legge i modificatori com'erano al clic):
+ * non zero tiene il clic per sé, zero lo lascia arrivare alla finestra di sotto. */
+static void Mouse(XEvent *ev)
+{
+    XButtonEvent *b = &ev->xbutton;
+    int giu = ev->type == ButtonPress;
+    MSLLHOOKSTRUCT s = { b->x_root, b->y_root, 0, 0, (uint32_t)b->time, 0 };
+    intptr_t msg;
+    if (b->button == 2) msg = giu ? 0x207 : 0x208;
+    else { msg = giu ? 0x20B : 0x20C; s.dati = (b->button == 8 ? 1u : 2u) << 16; }
+    struct Chiamata c = { gancio, msg, &s, 0 };
+    if (c.p) {
+        /* Un filo che finisce: Mono lo stacca all'uscita e non lo aspetta alla chiusura. */
+        pthread_t t;
+        pthread_mutex_unlock(&blocco);
+        if (pthread_create(&t, NULL, Chiama, &c) == 0) pthread_join(t, NULL);
+        pthread_mutex_lock(&blocco);
+    }
+    intptr_t tieni = c.tieni;
+    if (giu) XAllowEvents(dpy, tieni ? AsyncPointer : ReplayPointer, CurrentTime);
+    XAllowEvents(dpy, AsyncKeyboard, CurrentTime);
+    XFlush(dpy);
+}
+
+void *SetWindowsHookEx(int tipo, Procedura p, void *modulo, unsigned filo)
+{
+    (void)modulo; (void)filo;
+    void *h = NULL;
+    pthread_mutex_lock(&blocco);
+    if (tipo == 14 && Schermo()) {
+        gancio = p;
+        for (int i = 0; i < 3; i++)
+            XGrabButton(dpy, TastiGancio[i], AnyModifier, DefaultRootWindow(dpy), False,
+                ButtonPressMask | ButtonReleaseMask, GrabModeSync, GrabModeSync, None, None);
+        XSync(dpy, False);
+        h = (void *)&gancio;
+    }
+    pthread_mutex_unlock(&blocco);
+    return h;
+}
+
+BOOL UnhookWindowsHookEx(void *h)
+{
+    pthread_mutex_lock(&blocco);
+    if (h == (void *)&gancio && dpy) {
+        gancio = NULL;
+        for (int i = 0; i < 3; i++) XUngrabButton(dpy, TastiGancio[i], AnyModifier, DefaultRootWindow(dpy));
+        XSync(dpy, False);
+    }
+    pthread_mutex_unlock(&blocco);
+    return 1;
+}
+
+intptr_t CallNextHookEx(void *h, int codice, intptr_t w, void *l)
+{
+    (void)h; (void)codice; (void)w; (void)l;
+    return 0;
+}
+
+/* kernel32: il modulo del programma. */
+void *GetModuleHandle(const uint16_t *nome)
+{
+    (void)nome;
+    return dlopen(NULL, RTLD_LAZY);
+}
+
+/* ---- Input finto (SendInput) con XTest ---- */
+typedef struct { int32_t dx, dy; uint32_t dati, flag, ora; uintptr_t extra; } MOUSEINPUT;
+typedef struct { uint16_t vk, scan; uint32_t flag, ora; uintptr_t extra; } KEYBDINPUT;
+typedef struct { uint32_t tipo; union { MOUSEINPUT m; KEYBDINPUT k; } d; } INPUT;
+
+unsigned SendInput(unsigned n, const char *dati, int dim)
+{
+    unsigned fatti = 0;
+    pthread_mutex_lock(&blocco);
+    for (unsigned i = 0; Schermo() && i < n; i++, fatti++) {
+        const INPUT *in = (const INPUT *)(dati + (size_t)i * dim);
+        if (in->tipo == 1) {
+            KeyCode kc[8];
+            if (Codici(Simbolo(in->d.k.vk), kc, 8))
+                XTestFakeKeyEvent(dpy, kc[0], !(in->d.k.flag & 2), CurrentTime);
+        } else if (in->tipo == 0) {
+            unsigned f = in->d.m.flag, x = in->d.m.dati == 1 ? 8 : 9;
+            if (f & 0x20) XTestFakeButtonEvent(dpy, 2, True, CurrentTime);
+            if (f & 0x40) XTestFakeButtonEvent(dpy, 2, False, CurrentTime);
+            if (f & 0x80) XTestFakeButtonEvent(dpy, x, True, CurrentTime);
+            if (f & 0x100) XTestFakeButtonEvent(dpy, x, False, CurrentTime);
+        }
+    }
+    if (dpy) XSync(dpy, False);
+    pthread_mutex_unlock(&blocco);
+    return fatti;
+}
+
+/* ---- Il puntatore e le finestre sotto di lui ---- */
+typedef struct { int32_t x, y; } POINT;
+
+BOOL GetCursorPos(POINT *p)
+{
+    Window r, f;
+    int x, y, wx, wy;
+    unsigned m;
+    BOOL ok = 0;
+    pthread_mutex_lock(&blocco);
+    if (Schermo() && XQueryPointer(dpy, DefaultRootWindow(dpy), &r, &f, &x, &y, &wx, &wy, &m)) {
+        p->x = x; p->y = y;
+        ok = 1;
+    }
+    pthread_mutex_unlock(&blocco);
+    return ok;
+}
+
+Window WindowFromPoint(POINT p)
+{
+    Window w = 0, figlio;
+    int x, y;
+    pthread_mutex_lock(&blocco);
+    if (Schermo()) {
+        Window radice = DefaultRootWindow(dpy);
+        for (Window c = radice; c && XTranslateCoordinates(dpy, radice, c, p.x, p.y, &x, &y, &figlio); c = figlio)
+            w = c;
+    }
+    pthread_mutex_unlock(&blocco);
+    return w;
+}
+
+/* GA_ROOT: la finestra di primo livello, come la Handle che ne conosce il programma: per una
+ * finestra di Mono è la figlia della cornice. */
+Window GetAncestor(Window w, unsigned come)
+{
+    (void)come;
+    Window radice, padre, *figli = NULL, h = 0;
+    unsigned n;
+    pthread_mutex_lock(&blocco);
+    if (Schermo() && (h = Cima(w)) && XQueryTree(dpy, h, &radice, &padre, &figli, &n)) {
+        if (n > 0) h = figli[0];
+        if (figli) XFree(figli);
+    }
+    pthread_mutex_unlock(&blocco);
+    return h;
+}
+
+/* Il messaggio arriva come uno mandato con PostMessage: lo riceve il prossimo
+ * Application.DoEvents di chi lo manda. */
+intptr_t SendMessage(Window w, unsigned msg, intptr_t wp, intptr_t lp)
+{
+    pthread_mutex_lock(&blocco);
+    if (Schermo()) { Posta(w, msg, wp, lp); XSync(dpy, False); }
+    pthread_mutex_unlock(&blocco);
+    return 0;
 }

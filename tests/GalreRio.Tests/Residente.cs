@@ -86,6 +86,35 @@ namespace GalreRio.Tests
             finally { res.Close(); }
         }
 
+        [Fact]
+        public void IlClicDelMouseScorciatoiaFaLaCatturaEAltriClicPassano()
+        {
+            string log = Registro();
+            var res = new Residente(false, false);
+            var sotto = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
+                Bounds = new System.Drawing.Rectangle(100, 100, 300, 300), TopMost = true, ShowInTaskbar = false };
+            int arrivati = 0;
+            sotto.MouseDown += (s, e) => { if (e.Button == MouseButtons.Middle) arrivati++; };
+            try
+            {
+                sotto.Show();
+                res.Registra(new List<Scorciatoia> { new Scorciatoia(Scorciatoia.CTRL, Scorciatoia.ROTELLINA, Azione.Schermo) });
+                Assert.True(GancioMouse.Attivo);
+                AltroProgramma.Tasti("--delay 50 mousemove 250 250 keydown ctrl click 2 keyup ctrl");
+                AltroProgramma.Aspetta(() => Application.OpenForms.OfType<Editor>().Any());
+                Application.OpenForms.OfType<Editor>().Single().Close();
+                var fino = DateTime.Now.AddMilliseconds(300);
+                AltroProgramma.Aspetta(() => DateTime.Now > fino);     // l'Editor chiuso sparisce dal display
+                Assert.Equal(0, arrivati);
+                Assert.Contains(File.ReadAllLines(log), r => r.EndsWith("tasto premuto: Ctrl+Clic rotellina -> Schermo"));
+                AltroProgramma.Tasti("click 2");
+                AltroProgramma.Aspetta(() => arrivati > 0);
+                Assert.Equal(1, arrivati);
+                Assert.Empty(Application.OpenForms.OfType<Editor>());
+            }
+            finally { sotto.Close(); res.Close(); }
+        }
+
         static void Premi(DialogoTasto d, Keys k)
         {
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
