@@ -102,7 +102,7 @@ namespace GalreRio {
                 try { BeginInvoke((MethodInvoker)(() => stato(t))); } catch { }
             };
             new System.Threading.Thread(() => {
-                bool plausibile = Aggiornamenti.Esegui("https://download.example/assets/download/cattura-aggiornamento.txt", false, avvisa);
+                bool plausibile = Aggiornamenti.Esegui(Aggiornamenti.Indirizzo, false, avvisa);
                 cercando = false;
                 if (plausibile) BeginInvoke((MethodInvoker)(() => { icona.Visible = false; Application.Exit(); }));
             }) { IsBackground = true }.Start();
