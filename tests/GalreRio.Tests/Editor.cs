@@ -79,5 +79,24 @@ namespace GalreRio.Tests
             }
             Directory.Delete(dir, true);
         }
+        [Fact]
+        public void LaRotellaSopraUnaFotoLaIngrandisce()
+        {
+            var fondo = new Bitmap(600, 400);
+            string foto = Path.Combine(Path.GetTempPath(), "galrerio-foto-" + Guid.NewGuid() + ".png");
+            new Bitmap(200, 100).Save(foto, System.Drawing.Imaging.ImageFormat.Png);
+            using (var ed = new Editor(fondo))
+            {
+                ed.Show();
+                ed.InserisciFilePerProva(foto);
+                Rectangle prima = ed.SceltaPerProva.R;
+                Point p = ed.TelaPerProva.PointToScreen(new Point(prima.X + 50, prima.Y + 30));
+                AltroProgramma.Aspetta(() => ed.TelaPerProva.IsHandleCreated && ed.Visible);
+                AltroProgramma.Tasti("mousemove " + p.X + " " + p.Y + " click 4");
+                AltroProgramma.Aspetta(() => ed.SceltaPerProva.R.Width > prima.Width);
+                Assert.Equal(220, ed.SceltaPerProva.R.Width);
+            }
+            File.Delete(foto);
+        }
     }
 }
