@@ -7,7 +7,6 @@
  * stesso file. Un messaggio arriva a una finestra di Mono come ClientMessage
  * _SWF_PostMessageAtom mandato con XSendEvent alla sua Handle. */
 #include <X11/Xlib.h>
-#include <X11/Xutil.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 #include <dlfcn.h>

@@ -79,6 +79,7 @@ namespace GalreRio.Tests
             }
             Directory.Delete(dir, true);
         }
+
         [Fact]
         public void LaRotellaSopraUnaFotoLaIngrandisce()
         {
@@ -91,7 +92,6 @@ namespace GalreRio.Tests
                 ed.InserisciFilePerProva(foto);
                 Rectangle prima = ed.SceltaPerProva.R;
                 Point p = ed.TelaPerProva.PointToScreen(new Point(prima.X + 50, prima.Y + 30));
-                AltroProgramma.Aspetta(() => ed.TelaPerProva.IsHandleCreated && ed.Visible);
                 AltroProgramma.Tasti("mousemove " + p.X + " " + p.Y + " click 4");
                 AltroProgramma.Aspetta(() => ed.SceltaPerProva.R.Width > prima.Width);
                 Assert.Equal(220, ed.SceltaPerProva.R.Width);
