@@ -81,6 +81,20 @@ namespace GalreRio.Tests
         }
 
         [Fact]
+        public void OgniModificaVaNegliAppuntiERileggerliNonFerma()
+        {
+            using (var ed = new Editor(new Bitmap(320, 200)))
+            {
+                ed.Show();
+                Trascina(ed.TelaPerProva, new Point(20, 150), new Point(200, 40));
+                IDataObject dati = Clipboard.GetDataObject();
+                Assert.Equal("1", dati.GetData("GalreRio"));
+                using (var png = new Bitmap((Stream)dati.GetData("PNG")))
+                    Assert.Equal(new Size(320, 200), png.Size);
+            }
+        }
+
+        [Fact]
         public void LaRotellaSopraUnaFotoLaIngrandisce()
         {
             var fondo = new Bitmap(600, 400);

@@ -552,7 +552,7 @@ namespace GalreRio {
       try {
         using (Bitmap comp = Disegno.Componi(fondo, oggetti)) {
           var dati = new DataObject();
-          dati.SetImage(comp);
+          dati.SetImage(new Bitmap(comp));
           var png = new MemoryStream();
           comp.Save(png, ImageFormat.Png);
           dati.SetData("PNG", false, png);   // il PNG tiene anche la trasparenza
