@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using GalreRio;
 using Microsoft.Win32;
 using Xunit;
@@ -89,6 +90,28 @@ namespace GalreRio.Tests
                 Disinstalla(prog, menu, avvio, chiave, "/tieniimpostazioni");
                 Assert.True(Directory.Exists(dati));
                 using (var t = Registry.CurrentUser.OpenSubKey(@"Control Panel\Keyboard")) Assert.Null(t.GetValue("PrintScreenKeyForSnippingEnabled"));
+
+                // Senza /silenzioso, chi legge con calma l'ultimo messaggio: la cartella si toglie solo dopo.
+                string prog2 = Path.Combine(dir, "prog2");
+                Directory.CreateDirectory(prog2);
+                typeof(global::Setup).GetField("silenzioso", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                Form primo = null; int attesa = 0; bool cera = false;
+                using (var t = new Timer { Interval = 100 })
+                {
+                    t.Tick += (s, e) =>
+                    {
+                        var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+                        if (f == null) return;
+                        if (primo == null) { primo = f; f.DialogResult = DialogResult.Yes; }
+                        else if (f != primo && ++attesa == 30) { cera = Directory.Exists(prog2); f.DialogResult = DialogResult.OK; }
+                    };
+                    t.Start();
+                    Assert.Equal(0, typeof(global::Setup).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null,
+                        new object[] { new[] { "/disinstalla", "/cartella", prog2, "/menu", menu, "/avvio", avvio, "/chiave", chiave } }));
+                }
+                Assert.True(cera);
+                for (int i = 0; i < 50 && Directory.Exists(prog2); i++) System.Threading.Thread.Sleep(100);
+                Assert.False(Directory.Exists(prog2));
             }
             finally
             {

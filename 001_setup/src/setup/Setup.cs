@@ -300,6 +300,8 @@ internal static class Setup
                 Environment.SpecialFolder.ApplicationData), "GalreRio");
             try { if (Directory.Exists(dati)) Directory.Delete(dati, true); } catch { }
         }
+        // Prima il messaggio: i due secondi di attesa di cmd partono quando stiamo per uscire.
+        Dici("GalreRio è stato disinstallato.", MessageBoxIcon.Information);
         // Un programma non puo' cancellarsi mentre e' in esecuzione: la cartella si elimina
         // dopo, da fuori.
         var p = new ProcessStartInfo("cmd.exe",
@@ -313,7 +315,6 @@ internal static class Setup
         p.WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         if (cartella.IndexOfAny(new[] { '"', '%' }) < 0)
             Process.Start(p);
-        Dici("GalreRio è stato disinstallato.", MessageBoxIcon.Information);
         return 0;
     }
 }
