@@ -1,7 +1,8 @@
 /* Stand-in per Windows sotto Mono: NON è Windows. Fa sul display X le chiamate di
  * user32.dll, dwmapi.dll e kernel32.dll che GalreRio usa e che Mono non ha:
  * scorciatoie globali, stato dei tasti, finestra attiva e suo rettangolo, gancio del
- * mouse (rotellina e tasti laterali), input finto con XTest, finestra sotto un punto.
+ * mouse (rotellina e tasti laterali), input finto con XTest, finestra sotto un punto,
+ * DestroyIcon.
  * GetModuleHandle (kernel32) si trova solo caricando la libreria con LD_PRELOAD.
  * Si compila in libuser32.so (Makefile accanto); libdwmapi.so è un collegamento allo
  * stesso file. Un messaggio arriva a una finestra di Mono come ClientMessage
@@ -455,4 +456,16 @@ intptr_t SendMessage(Window w, unsigned msg, intptr_t wp, intptr_t lp)
     if (Schermo()) { Posta(w, msg, wp, lp); XSync(dpy, False); }
     pthread_mutex_unlock(&blocco);
     return 0;
+}
+
+/* ---- Le icone ---- */
+/* Sotto Mono l'handle di Bitmap.GetHicon è un'immagine di libgdiplus: si libera lì. */
+BOOL DestroyIcon(void *icona)
+{
+    static int (*libera)(void *);
+    if (!libera) {
+        void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY);
+        if (gdip) libera = (int (*)(void *))dlsym(gdip, "GdipDisposeImage");
+    }
+    return icona && libera && libera(icona) == 0;
 }

@@ -52,9 +52,11 @@ namespace GalreRio {
             if (fattore <= 0 || Math.Abs(fattore - Fattore) < 0.001f) return;
             Fattore = fattore;
             SuspendLayout();
+            Font vecchio = Font;   // i caratteri della misura di prima non servono più
             Font = Carattere(10f, FontStyle.Regular);
             ClientSize = new Size(S(base_.Width), S(base_.Height));
-            foreach (var v in voci) Applica(v);
+            foreach (var v in voci) { Font f = v.C.Font; Applica(v); f.Dispose(); }
+            vecchio.Dispose();
             ResumeLayout();
         }
 

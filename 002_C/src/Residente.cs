@@ -145,6 +145,7 @@ namespace GalreRio {
         void Cattura(Azione cosa) {
             if (inCorso) return;
             inCorso = true;
+            Bitmap intero = null;
             try {
                 Rectangle vr = SystemInformation.VirtualScreen;
                 Rectangle finestra = Rectangle.Empty;
@@ -156,7 +157,7 @@ namespace GalreRio {
                             finestra = Rectangle.FromLTRB(rc.L, rc.T, rc.R, rc.B);
                     }
                 }
-                var intero = new Bitmap(vr.Width, vr.Height, PixelFormat.Format32bppArgb);
+                intero = new Bitmap(vr.Width, vr.Height, PixelFormat.Format32bppArgb);
                 using (Graphics g = Graphics.FromImage(intero))
                     g.CopyFromScreen(vr.Left, vr.Top, 0, 0, vr.Size);
                 Rectangle scelta;
@@ -179,6 +180,7 @@ namespace GalreRio {
             } catch (Exception ex) {
                 Programma.Registro("ERRORE cattura: " + ex);
             } finally {
+                if (intero != null) intero.Dispose();
                 inCorso = false;
             }
         }

@@ -35,6 +35,7 @@ namespace GalreRio {
     readonly Dictionary<string, Button> pulsanti = new Dictionary<string, Button>();
     readonly List<Button> colori = new List<Button>();
     public bool MaiuscPerProva;   // per i test: come se Maiusc fosse tenuto premuto
+    static Bitmap negliAppunti;   // la copia data agli appunti, che la tengono fino alla copia dopo
 
     public Editor(Bitmap img) {
       fondo = img;
@@ -552,15 +553,18 @@ namespace GalreRio {
       try {
         using (Bitmap comp = Disegno.Componi(fondo, oggetti)) {
           var dati = new DataObject();
-          dati.SetImage(new Bitmap(comp));
+          var copia = new Bitmap(comp);
+          dati.SetImage(copia);
           var png = new MemoryStream();
           comp.Save(png, ImageFormat.Png);
           dati.SetData("PNG", false, png);   // il PNG tiene anche la trasparenza
           dati.SetData("GalreRio", "1");   // così Ctrl+V qui non reincolla la stessa immagine
           for (int i = 0; i < 5; i++) {
             try { Clipboard.SetDataObject(dati, true); break; }
-            catch (System.Runtime.InteropServices.ExternalException) { Thread.Sleep(60); }
+            catch (System.Runtime.InteropServices.ExternalException) when (i < 4) { Thread.Sleep(60); }
           }
+          if (negliAppunti != null) negliAppunti.Dispose();
+          negliAppunti = copia;
         }
         stato.Text = (messaggio ?? "Copiata con le modifiche: Ctrl+V dove ti serve")
           + "     (Esc o Fatto per chiudere)";

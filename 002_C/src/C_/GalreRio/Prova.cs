@@ -86,7 +86,7 @@ namespace GalreRio
             var esito = new List<string>();
             ed.InserisciFilePerProva(foto);
             var f = ed.SceltaPerProva;
-            if (f == null) { Console.WriteLine("ERRORE: la foto inserita non risulta scelta"); return; }
+            if (f == null) { Console.WriteLine("ERRORE: la foto inserita non risulta scelta"); ed.Close(); return; }
             var r0 = f.R;
             esito.Add("1 inserita: " + Q(r0));
             Foto(ed, Path.Combine(cartella, "1-inserita.png"));
@@ -333,6 +333,7 @@ namespace GalreRio
                 comp.Save(uscita, ImageFormat.Png);
                 Disegno.Appunti(comp);
             }
+            sfondo.Dispose();
             Console.WriteLine("ok " + uscita);
         }
 

@@ -42,10 +42,12 @@ namespace GalreRio
                 case Tipo.Freccia:
                     using (Pen bordo = new Pen(Color.FromArgb(230, 255, 255, 255), 9f))
                     using (Pen colore = new Pen(o.Colore, 6f))
+                    using (AdjustableArrowCap puntaBordo = new AdjustableArrowCap(3.6f, 3.6f, true))
+                    using (AdjustableArrowCap puntaColore = new AdjustableArrowCap(4f, 4f, true))
                     {
                         bordo.StartCap = LineCap.Round; colore.StartCap = LineCap.Round;
-                        bordo.CustomEndCap = new AdjustableArrowCap(3.6f, 3.6f, true);
-                        colore.CustomEndCap = new AdjustableArrowCap(4f, 4f, true);
+                        bordo.CustomEndCap = puntaBordo;
+                        colore.CustomEndCap = puntaColore;
                         g.DrawLine(bordo, o.A, o.B);
                         g.DrawLine(colore, o.A, o.B);
                     }
@@ -107,7 +109,7 @@ namespace GalreRio
             for (int i = 0; i < 5; i++)
             {
                 try { Clipboard.SetDataObject(d, true); break; }
-                catch (System.Runtime.InteropServices.ExternalException) { System.Threading.Thread.Sleep(60); }
+                catch (System.Runtime.InteropServices.ExternalException) when (i < 4) { System.Threading.Thread.Sleep(60); }
             }
         }
     }
