@@ -21,7 +21,7 @@ namespace GalreRio
         {
             Bitmap sfondo; using (var o = new Bitmap(sorgente)) sfondo = o.Clone(new Rectangle(0, 0, o.Width, Math.Min(o.Height, 590)), PixelFormat.Format32bppArgb);
 
-            var e = new global::GalreRio.Editor(sfondo);
+            var e = new Editor(sfondo);
             {
                 var oggetti = new List<Oggetto>();
                 oggetti.Add(new Oggetto { Tipo = Tipo.Riquadro, A = new Point(1034, 12), B = new Point(1216, 70), Colore = Color.FromArgb(255, 200, 0) });
@@ -41,7 +41,7 @@ namespace GalreRio
                     e.DrawToBitmap(im, new Rectangle(0, 0, im.Width, im.Height));
                     im.Save(uscita, ImageFormat.Png);
                 }
-                using (var comp = global::GalreRio.Disegno.Componi(sfondo, oggetti))
+                using (var comp = Disegno.Componi(sfondo, oggetti))
                     comp.Save(uscita.Replace(".png", "-risultato.png"), ImageFormat.Png);
                 e.Close();
             }
@@ -75,7 +75,7 @@ namespace GalreRio
             using (var im = new Bitmap(f.Width, f.Height)) { f.DrawToBitmap(im, new Rectangle(0, 0, im.Width, im.Height)); im.Save(file, ImageFormat.Png); }
         }
 
-        static string Q(Rectangle r) { return r.X + "," + r.Y + " " + r.Width + "x" + r.Height + " (rapporto " + (r.Width / (double)r.Height).ToString("0.000") + ")"; }
+        static string Descrivi(Rectangle r) { return r.X + "," + r.Y + " " + r.Width + "x" + r.Height + " (rapporto " + (r.Width / (double)r.Height).ToString("0.000") + ")"; }
 
         public static void Maniglie(string sfondo, string foto, string cartella)
         {
@@ -88,26 +88,26 @@ namespace GalreRio
             var f = ed.SceltaPerProva;
             if (f == null) { Console.WriteLine("ERRORE: la foto inserita non risulta scelta"); ed.Close(); return; }
             var r0 = f.R;
-            esito.Add("1 inserita: " + Q(r0));
+            esito.Add("1 inserita: " + Descrivi(r0));
             Foto(ed, Path.Combine(cartella, "1-inserita.png"));
 
             Trascina(ed, new Point(r0.Right, r0.Bottom), new Point(r0.Right + 300, r0.Bottom + 60), Path.Combine(cartella, "2-anteprima-mentre-trascino.png"));
-            esito.Add("2 ingrandita (angolo basso-destra): " + Q(f.R) + "  stato: " + ed.StatoPerProva);
+            esito.Add("2 ingrandita (angolo basso-destra): " + Descrivi(f.R) + "  stato: " + ed.StatoPerProva);
             Foto(ed, Path.Combine(cartella, "3-ingrandita.png"));
 
             Trascina(ed, new Point(f.R.Left, f.R.Top), new Point(f.R.Left + 350, f.R.Top + 120), null);
-            esito.Add("3 rimpicciolita (angolo alto-sinistra): " + Q(f.R));
+            esito.Add("3 rimpicciolita (angolo alto-sinistra): " + Descrivi(f.R));
             Foto(ed, Path.Combine(cartella, "4-rimpicciolita.png"));
 
             ed.MaiuscPerProva = true;
             Trascina(ed, new Point(f.R.Right, f.R.Top), new Point(f.R.Right + 200, f.R.Top + 40), null);
             ed.MaiuscPerProva = false;
-            esito.Add("4 con Maiusc (angolo alto-destra): " + Q(f.R));
+            esito.Add("4 con Maiusc (angolo alto-destra): " + Descrivi(f.R));
 
             var mezzo = new Point(f.R.X + f.R.Width / 2, f.R.Y + f.R.Height / 2);
             Trascina(ed, mezzo, new Point(mezzo.X + 120, mezzo.Y + 90), null);
             var r3 = f.R;
-            esito.Add("5 spostata: " + Q(r3));
+            esito.Add("5 spostata: " + Descrivi(r3));
             Foto(ed, Path.Combine(cartella, "5-prima-di-fissarla.png"));
 
             var fuori = new Point(Math.Max(5, r3.X - 60), Math.Max(5, r3.Y - 60));
@@ -162,28 +162,28 @@ namespace GalreRio
 
             esito.Add("mouse collegati: " + string.Join(" | ", MouseCollegati.Elenco().ToArray()));
 
-            var riq = new DialogoTasto(Impostazioni.Predefinite());
-            riq.StartPosition = FormStartPosition.Manual;
-            riq.Location = new Point(-6000, -6000);
-            riq.Show(); Application.DoEvents();
-            SendMessage(riq.Handle, 0x0207, new IntPtr(0x0010), new IntPtr((40 << 16) | 40));
+            var dialogo = new DialogoTasto(Impostazioni.Predefinite());
+            dialogo.StartPosition = FormStartPosition.Manual;
+            dialogo.Location = new Point(-6000, -6000);
+            dialogo.Show(); Application.DoEvents();
+            SendMessage(dialogo.Handle, 0x0207, new IntPtr(0x0010), new IntPtr((40 << 16) | 40));
             Application.DoEvents();
-            esito.Add("finestra, clic rotellina: '" + riq.TastoPerProva + "' ok=" + riq.OkPerProva + " avviso='" + riq.AvvisoPerProva + "'");
-            Foto(riq, Path.Combine(cartella, "nuova-scorciatoia-rotellina.png"));
+            esito.Add("finestra, clic rotellina: '" + dialogo.TastoPerProva + "' ok=" + dialogo.OkPerProva + " avviso='" + dialogo.AvvisoPerProva + "'");
+            Foto(dialogo, Path.Combine(cartella, "nuova-scorciatoia-rotellina.png"));
 
-            SendMessage(riq.Handle, 0x020B, new IntPtr(0x00020040), new IntPtr((40 << 16) | 40));
+            SendMessage(dialogo.Handle, 0x020B, new IntPtr(0x00020040), new IntPtr((40 << 16) | 40));
             Application.DoEvents();
-            esito.Add("finestra, tasto laterale avanti: '" + riq.TastoPerProva + "' ok=" + riq.OkPerProva);
-            esito.Add("finestra, riga mouse: '" + riq.MousePerProva + "'");
-            Foto(riq, Path.Combine(cartella, "nuova-scorciatoia-laterale.png"));
-            riq.Close();
+            esito.Add("finestra, tasto laterale avanti: '" + dialogo.TastoPerProva + "' ok=" + dialogo.OkPerProva);
+            esito.Add("finestra, riga mouse: '" + dialogo.MousePerProva + "'");
+            Foto(dialogo, Path.Combine(cartella, "nuova-scorciatoia-laterale.png"));
+            dialogo.Close();
 
             var res = new Residente(false, false);
             res.SoloPerProva(new List<Scorciatoia>());
             res.PerProvaMouse = s => partita.Add(s.Nome() + " -> " + s.Cosa);
             var tut = new List<Scorciatoia>();
-            tut.Add(new Scorciatoia(2, 0x04, Azione.Zona));
-            tut.Add(new Scorciatoia(0, 0x06, Azione.Schermo));
+            tut.Add(new Scorciatoia(Scorciatoia.CTRL, Scorciatoia.ROTELLINA, Azione.Zona));
+            tut.Add(new Scorciatoia(0, Scorciatoia.AVANTI, Azione.Schermo));
             var ko = res.Registra(tut);
             esito.Add("aggancio attivo: " + GancioMouse.Attivo + ", occupate: " + ko.Count);
 
@@ -191,7 +191,6 @@ namespace GalreRio
             trap.Show(); trap.Activate(); trap.BringToFront();
             for (int i = 0; i < 30; i++) { Application.DoEvents(); Thread.Sleep(10); }
             IntPtr ht = trap.Handle;
-            Trappola ch = trap;
             trap.Location = new Point(System.Windows.Forms.Cursor.Position.X - 150, System.Windows.Forms.Cursor.Position.Y - 150);
             trap.Update();
             Application.DoEvents();
@@ -208,7 +207,7 @@ namespace GalreRio
             int passo = -1;
             bool fine = false, saltato = false;
             MethodInvoker sotto = () => { trap.Location = new Point(System.Windows.Forms.Cursor.Position.X - 150, System.Windows.Forms.Cursor.Position.Y - 150); trap.Update(); };
-            var fio = new Thread(() =>
+            var filo = new Thread(() =>
             {
                 Thread.Sleep(300);
                 passo = 0; trap.Invoke(sotto); if (!SottoIlCursore(ht)) { saltato = true; fine = true; return; }
@@ -232,9 +231,9 @@ namespace GalreRio
             trap.MouseDown += (s, e) => { if (passo >= 0) trappolaIn[passo] = e.Button.ToString(); };
             var messaggi = new List<string>();
             trap.Messaggio = x => messaggi.Add("passo " + passo + ": " + x);
-            fio.IsBackground = true; fio.Start();
-            var fine2 = DateTime.Now.AddSeconds(10);
-            while (!fine && DateTime.Now < fine2) { Application.DoEvents(); Thread.Sleep(5); }
+            filo.IsBackground = true; filo.Start();
+            var scadenza = DateTime.Now.AddSeconds(10);
+            while (!fine && DateTime.Now < scadenza) { Application.DoEvents(); Thread.Sleep(5); }
             for (int i = 0; i < 40; i++) { Application.DoEvents(); Thread.Sleep(10); }
             for (int q = 0; q <= Math.Min(passo, 3); q++) esito.Add(nomi[q] + ": partita=" + partitaIn[q] + ", arrivato alla trappola=" + trappolaIn[q]);
             esito.Add("messaggi del mouse ricevuti dalla trappola: " + (messaggi.Count == 0 ? "nessuno" : string.Join(" | ", messaggi.ToArray())));
@@ -265,15 +264,15 @@ namespace GalreRio
                 esito.Add("png: " + e.SalvaIn(png) + ", jpg: " + e.SalvaIn(jpg));
 
                 using (var comp = Disegno.Componi(sfondo, oggetti))
-                using (var davano = new Bitmap(png))
+                using (var dalPng = new Bitmap(png))
                 {
                     int diversi = 0;
                     for (int y = 0; y < comp.Height; y += 3)
                         for (int x = 0; x < comp.Width; x += 3)
-                            if (comp.GetPixel(x, y).ToArgb() != davano.GetPixel(x, y).ToArgb()) diversi++;
-                    esito.Add("png " + davano.Width + "x" + davano.Height + " pixel diversi dall'immagine composta (1 su 9 controllati): " + diversi);
+                            if (comp.GetPixel(x, y).ToArgb() != dalPng.GetPixel(x, y).ToArgb()) diversi++;
+                    esito.Add("png " + dalPng.Width + "x" + dalPng.Height + " pixel diversi dall'immagine composta (1 su 9 controllati): " + diversi);
                 }
-                using (var belli = new Bitmap(jpg)) esito.Add("jpg " + belli.Width + "x" + belli.Height + ", " + new FileInfo(jpg).Length + " byte; png " + new FileInfo(png).Length + " byte");
+                using (var dalJpg = new Bitmap(jpg)) esito.Add("jpg " + dalJpg.Width + "x" + dalJpg.Height + ", " + new FileInfo(jpg).Length + " byte; png " + new FileInfo(png).Length + " byte");
                 Foto(e, Path.Combine(cartella, "editor-con-salva.png"));
                 e.Close();
                 File.WriteAllLines(Path.Combine(cartella, "esito.txt"), esito.ToArray());
@@ -283,7 +282,7 @@ namespace GalreRio
         public static void Finestre(string cartella, float zoom)
         {
             var res = new Residente(false, false);
-            var le = Impostazioni.Predefinite(); le.Add(new Scorciatoia(0x06, 0x53, Azione.Schermo)); le.Add(new Scorciatoia(0x01, 0x2C, Azione.Finestra));
+            var le = Impostazioni.Predefinite(); le.Add(new Scorciatoia(Scorciatoia.CTRL | Scorciatoia.MAIUSC, 0x53, Azione.Schermo)); le.Add(new Scorciatoia(Scorciatoia.ALT, 0x2C, Azione.Finestra));
             res.SoloPerProva(le);
             var fs = new FinestraScalabile[] { new FinestraImpostazioni(res), new DialogoTasto(le) };
             string suf = zoom > 0 ? "-" + (int)Math.Round(zoom * 100) : "";
