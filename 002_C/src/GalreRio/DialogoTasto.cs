@@ -54,9 +54,9 @@ namespace GalreRio
             avviso.ForeColor = System.Drawing.Color.FromArgb(190, 30, 30);
             Posa(avviso, 20, 110, 420, 58, 10f, System.Drawing.FontStyle.Regular);
 
-            Label l2 = new Label();
-            l2.Text = "Cosa fa:";
-            Posa(l2, 20, 176, 80, 22, 10f, System.Drawing.FontStyle.Regular);
+            Label cosaFa = new Label();
+            cosaFa.Text = "Cosa fa:";
+            Posa(cosaFa, 20, 176, 80, 22, 10f, System.Drawing.FontStyle.Regular);
 
             cosa = new ComboBox();
             cosa.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -101,12 +101,12 @@ namespace GalreRio
         private void ClicMouse(object s, MouseEventArgs e)
         {
             uint key = 0;
-            if (e.Button == MouseButtons.Middle) key = 0x04;
-            else if (e.Button == MouseButtons.XButton1) key = 0x05;
-            else if (e.Button == MouseButtons.XButton2) key = 0x06;
+            if (e.Button == MouseButtons.Middle) key = Scorciatoia.ROTELLINA;
+            else if (e.Button == MouseButtons.XButton1) key = Scorciatoia.INDIETRO;
+            else if (e.Button == MouseButtons.XButton2) key = Scorciatoia.AVANTI;
             if (key == 0) return;
             uint mods = GancioMouse.Modificatori();
-            Prendi((Keys)key, (mods & 0x02) != 0, (mods & 0x01) != 0, (mods & 0x04) != 0);
+            Prendi((Keys)key, (mods & Scorciatoia.CTRL) != 0, (mods & Scorciatoia.ALT) != 0, (mods & Scorciatoia.MAIUSC) != 0);
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -157,8 +157,8 @@ namespace GalreRio
                     if (dim > 0 && GetRawInputData(m.LParam, 0x10000003, b, ref dim, (uint)hdr) == dim
                         && BitConverter.ToInt32(b, 0) == 0)
                     {
-                        ushort flag2 = BitConverter.ToUInt16(b, hdr + 4);
-                        if ((flag2 & 0x0150) != 0)
+                        ushort flagTasti = BitConverter.ToUInt16(b, hdr + 4);
+                        if ((flagTasti & 0x0150) != 0)
                         {
                             IntPtr dev = IntPtr.Size == 8
                                 ? new IntPtr(BitConverter.ToInt64(b, 8))
@@ -222,7 +222,7 @@ namespace GalreRio
                 // Un tasto del mouse non passa da RegisterHotKey: basta che non sia già nell'elenco
                 foreach (Scorciatoia x in esistenti)
                     if (x.Mod == mod && x.Tasto == vk) { avviso.Text = "Questa combinazione è già nell'elenco."; return; }
-                if (m == 0 && vk == 0x04)
+                if (m == 0 && vk == Scorciatoia.ROTELLINA)
                     avviso.Text = "Va bene, ma il clic della rotellina non farà più le altre cose (per esempio aprire un link in una nuova scheda). Con Ctrl + rotellina restano.";
                 else if (m == 0)
                     avviso.Text = "Va bene, ma questo tasto non farà più Indietro/Avanti nel browser e nelle cartelle. Con Ctrl + tasto restano.";
