@@ -48,7 +48,7 @@ namespace GalreRio
 
         static WebClient Client()
         {
-            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } // senza la 1.3 la chiamata esce in TLS 1.2
             var w = new WebClient();
             w.Headers[HttpRequestHeader.UserAgent] = "GalreRio/" + Breve(Mia);

@@ -27,7 +27,7 @@ namespace GalreRio {
         public Residente(bool subito, bool apriImpostazioni) {
             this.subito = subito;
             apriSubito = apriImpostazioni;
-            Text = "GalreRio_finestra_residente";
+            Text = Programma.TitoloResidente;
             ShowInTaskbar = false;
             WindowState = FormWindowState.Minimized;
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
@@ -102,9 +102,9 @@ namespace GalreRio {
                 try { BeginInvoke((MethodInvoker)(() => stato(t))); } catch { }
             };
             new System.Threading.Thread(() => {
-                bool plausibile = Aggiornamenti.Esegui(Aggiornamenti.Indirizzo, false, avvisa);
+                bool partito = Aggiornamenti.Esegui(Aggiornamenti.Indirizzo, false, avvisa);
                 cercando = false;
-                if (plausibile) BeginInvoke((MethodInvoker)(() => { icona.Visible = false; Application.Exit(); }));
+                if (partito) BeginInvoke((MethodInvoker)(() => { icona.Visible = false; Application.Exit(); }));
             }) { IsBackground = true }.Start();
         }
 
