@@ -42,16 +42,16 @@ namespace GalreRio {
             { var guida = new Label { ForeColor = Color.DimGray, Text = "Un clic sull'icona vicino all'orologio fa sempre la cattura." + Environment.NewLine + "Per riaprire questa finestra: GalreRio dal menu Start." };
               Posa(guida, 22, 314, 520, 52); }
 
-            var agg2 = new Button(); agg2.Text = "Cerca aggiornamenti"; agg2.FlatStyle = FlatStyle.System;
-            Posa(agg2, 22, 372, 180, 32);
+            var cerca = new Button(); cerca.Text = "Cerca aggiornamenti"; cerca.FlatStyle = FlatStyle.System;
+            Posa(cerca, 22, 372, 180, 32);
             statoAgg = new Label();
             statoAgg.ForeColor = Color.DimGray;
             statoAgg.TextAlign = ContentAlignment.MiddleLeft;
             statoAgg.Text = "Versione " + Aggiornamenti.Breve(Aggiornamenti.Mia);
             Posa(statoAgg, 212, 366, 330, 44, 9f);
-            agg2.Click += (s, e) => { agg2.Enabled = false;
+            cerca.Click += (s, e) => { cerca.Enabled = false;
                 res.CercaAggiornamenti(t => { if (!statoAgg.IsDisposed) statoAgg.Text = t;
-                    if (!agg2.IsDisposed && !t.StartsWith("Controllo") && !t.StartsWith("Scarico") && !t.StartsWith("Installo")) agg2.Enabled = true; }); };
+                    if (!cerca.IsDisposed && !t.StartsWith("Controllo") && !t.StartsWith("Scarico") && !t.StartsWith("Installo")) cerca.Enabled = true; }); };
 
             var salva = Pulsante("Salva", 340, 428); salva.Click += (s, e) => Salva();
             var annulla = Pulsante("Annulla", 454, 428); annulla.Click += (s, e) => Close();

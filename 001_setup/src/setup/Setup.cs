@@ -133,17 +133,17 @@ internal static class Setup
         var r = new System.Collections.Generic.List<string>();
         var sb = new StringBuilder();
         var dentro = false;
-        var h = false;
+        var iniziato = false;
         foreach (var c in riga)
         {
-            if (c == '"') { dentro = !dentro; h = true; }
+            if (c == '"') { dentro = !dentro; iniziato = true; }
             else if (c == ' ' && !dentro)
             {
-                if (h) { r.Add(sb.ToString()); sb.Length = 0; h = false; }
+                if (iniziato) { r.Add(sb.ToString()); sb.Length = 0; iniziato = false; }
             }
-            else { sb.Append(c); h = true; }
+            else { sb.Append(c); iniziato = true; }
         }
-        if (h) r.Add(sb.ToString());
+        if (iniziato) r.Add(sb.ToString());
         return r.ToArray();
     }
 

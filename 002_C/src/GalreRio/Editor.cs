@@ -218,12 +218,12 @@ namespace GalreRio {
     // mantiene la proporzione iniziale (il movimento proiettato sulla diagonale), con
     // libero ogni misura va per conto suo. Almeno MisuraMinima pixel in entrambe le misure.
     static Rectangle Ridimensiona(Rectangle r0, int angolo, Point m, bool libero) {
-      bool apre = (angolo == 0 || angolo == 3);   // il rettangolo si allarga verso sinistra
-      bool sotto = (angolo == 0 || angolo == 1);  // verso l'alto
-      int x0 = apre ? r0.Right : r0.Left;          // l'angolo opposto: resta dov'è
-      int y0 = sotto ? r0.Bottom : r0.Top;
-      float dx = apre ? (x0 - m.X) : (m.X - x0);   // quant'è avanzato nella direzione
-      float dy = sotto ? (y0 - m.Y) : (m.Y - y0);  // di allargamento della figura
+      bool aSinistra = (angolo == 0 || angolo == 3);  // il rettangolo si allarga verso sinistra
+      bool inAlto = (angolo == 0 || angolo == 1);     // verso l'alto
+      int x0 = aSinistra ? r0.Right : r0.Left;        // l'angolo opposto: resta dov'è
+      int y0 = inAlto ? r0.Bottom : r0.Top;
+      float dx = aSinistra ? (x0 - m.X) : (m.X - x0); // quant'è avanzato nella direzione
+      float dy = inAlto ? (y0 - m.Y) : (m.Y - y0);    // di allargamento della figura
       float w, h;
       if (libero) {
         w = Math.Max(MisuraMinima, dx);
@@ -236,7 +236,7 @@ namespace GalreRio {
         h = r0.Height * f;
       }
       int W = (int)Math.Round(w), H = (int)Math.Round(h);
-      return new Rectangle(apre ? x0 - W : x0, sotto ? y0 - H : y0, W, H);
+      return new Rectangle(aSinistra ? x0 - W : x0, inAlto ? y0 - H : y0, W, H);
     }
 
     void DisegnaManiglie(Graphics g) {
